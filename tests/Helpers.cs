@@ -144,6 +144,17 @@ namespace BraraTra.Tests
             return UI.Wait(Dep_Config.UpdateSampleEntry(device, new Dictionary<string, string>() { { "series", series }, { "sample", sample } }));
         }
 
+        // Opens another data file in place of the current one, as another HOME would
+        public static void UseDataFile(string path)
+        {
+            Dep_Config.EndConnection();
+            // Readers the program leaves open keep the closed connection's lock until finalized
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            typeof(Dep_Config).GetField("config_file_path", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, path);
+            Dep_Config.StartConnection();
+        }
+
         public static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);

@@ -33,7 +33,7 @@ namespace BraraTra.Tests
             });
         }
 
-        static string Post(string body, bool read_one_event = false)
+        internal static string Post(string body, bool read_one_event = false)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", Dep_Browser_Listener.active_port))
             {
