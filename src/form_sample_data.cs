@@ -38,7 +38,7 @@ namespace BraraTra
       Icon = new System.Drawing.Icon(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("BraraTra.Resources.Embedded.zenrimex.ico"));
       BackColor = System.Drawing.SystemColors.Window;
       StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-      ClientSize = new System.Drawing.Size(820, 470);
+      ClientSize = new System.Drawing.Size(840, 470);
       System.Drawing.Font control_font = new System.Drawing.Font("Calibri Light", 10, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
 
       label_header = new System.Windows.Forms.Label(); {
@@ -58,7 +58,7 @@ namespace BraraTra
         list_samples.Font = control_font;
         if (series_name == all_samples)
           list_samples.Columns.Add("Series", 110);
-        list_samples.Columns.Add("Time", 130);
+        list_samples.Columns.Add("Time", 150);
         list_samples.Columns.Add("Sample", 110);
         list_samples.Columns.Add("Reading", 80);
         list_samples.Columns.Add("Standard Deviation", 120);

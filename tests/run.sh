@@ -7,4 +7,4 @@ dotnet build BraraTra.slnx
 runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -n 1)"
 test_home="$(mktemp -d)"
 trap 'rm -rf "$test_home"' EXIT
-HOME="$test_home" MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/Debug/net48/BraraTra.Tests.dll -noshadow -parallel none "$@"
+HOME="$test_home" xvfb-run -a mono "$runner" tests/bin/Debug/net48/BraraTra.Tests.dll -noshadow -parallel none "$@"
