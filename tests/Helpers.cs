@@ -63,6 +63,16 @@ namespace BraraTra.Tests
             }
         }
 
+        public static void Idle(int ms)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < ms)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
         public static T Wait<T>(Task<T> task)
         {
             Pump(() => task.IsCompleted);
@@ -131,14 +141,16 @@ namespace BraraTra.Tests
             Dep_Config.UserLogin();
         }
 
-        // Saves a reading the way form_device does after a measurement
+        static int minute = 0;
+
+        // Saves a reading the way form_device does after a measurement, each a minute after the last
         public static bool SaveReading(string device_id, string series, string sample, string reading = "2500")
         {
             Dep_Device device = new Dep_Device();
             device.device_id = device_id;
             device.output_buffer["Reading"] = reading;
             device.output_buffer["Standard Deviation"] = "12.5 (0.5%)";
-            device.output_buffer["Timestamp"] = "2026-12-13 10:00:00";
+            device.output_buffer["Timestamp"] = "2026-12-13 10:" + (minute++ % 60).ToString("00") + ":00";
             device.output_buffer["exp_conditions"] = "{\"Sample Volume (in μL) _canEdit\":\"3\",\"Buffer Volume (in μL) _canEdit\":\"7\",\"Dilution Factor\":\"3.33\"}";
             device.output_buffer["exp_misc"] = "";
             return UI.Wait(Dep_Config.UpdateSampleEntry(device, new Dictionary<string, string>() { { "series", series }, { "sample", sample } }));
