@@ -271,6 +271,42 @@ namespace BraraTra.Tests
         }
 
         [Fact]
+        public void PortalReadFillsTheWindowAndItsResultReachesTheEventStream()
+        {
+            UI.Run(() =>
+            {
+                App.Reset();
+                if (Dep_Browser_Listener.active_port < 0)
+                    Assert.True(Dep_Browser_Listener.StartListener());
+                Dep_Device_CCFv1 device = Device("WEBDEV");
+                form_device form = Window(device);
+                // A port that is not open: the read request reaches the device, whose write then fails
+                typeof(Dep_Device).GetProperty("active_port", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, new System.IO.Ports.SerialPort("COM262"));
+                Program.active_device_manager.devices_valid["WEBDEV"] = device;
+                Program.active_device_forms["WEBDEV"] = form;
+                try
+                {
+                    var request = System.Threading.Tasks.Task.Run(() => ProgramTests.Post("cmd=request_dRead&key=%21local&id=WEBDEV&series=Web%20series&sample=w1&add_param=" + Uri.EscapeDataString("{\"svol\":\"4\",\"bvol\":\"6\"}")));
+                    UI.Pump(() => request.IsCompleted);
+                    Assert.Equal(4, device.sample_volume);
+                    Assert.Equal(2, device.device_state);
+
+                    Dep_Browser_Listener.browser_buffer.Clear();
+                    Frames(device, Reading("0.5:0.25", "0.75:0.25", "1:0.25"));
+                    UI.Pump(() => Dep_Browser_Listener.browser_buffer.ToString().Contains("progress_complete"));
+                    Assert.Contains("\"id\":\"100\"", Dep_Browser_Listener.browser_buffer.ToString());
+                    Assert.Equal(new[] { "Web series/w1" }, Dep_Config.RetrieveSampleData("WEBDEV").Select(r => r["Series"] + "/" + r["Sample"]));
+                }
+                finally
+                {
+                    Program.active_device_manager.devices_valid.Remove("WEBDEV");
+                    Program.active_device_forms.Remove("WEBDEV");
+                    form.Close();
+                }
+            });
+        }
+
+        [Fact]
         public void ClosingHidesTheWindowUntilTheDeviceDisconnects()
         {
             UI.Run(() =>
