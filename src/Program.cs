@@ -56,31 +56,35 @@ namespace BraraTra
         }
 
         /// <summary>
-        /// Called while the form_syncer closes: disconnects the devices and closes the windows
-        /// tracked here. Without restart the data file is closed and the listener told to end.
+        /// Called while the form_syncer closes: disconnects the devices and, for a restart, closes
+        /// the windows tracked here. Without restart the data file is closed and the listener told
+        /// to end; Application.Exit closes the remaining windows and Main ends the process.
         /// </summary>
         public static void InitiateShutdown(bool restart)
         {
             active_device_manager.DisconnectAll();
 
-            foreach (form_device device_form in active_device_forms.Values.ToList())
-            {
+            // From now on closing a device window closes it for real
+            foreach (form_device device_form in active_device_forms.Values)
                 device_form.simply_hide = false;
-                device_form.Close();
-            }
-            active_device_forms.Clear();
-
-            foreach (Form sample_form in active_sample_data_forms.ToList())
-                sample_form.Close();
-            active_sample_data_forms.Clear();
-
-            foreach (Form messagebox in active_messageboxes.ToList())
-                messagebox.Close();
-            active_messageboxes.Clear();
 
             restart_requested = restart;
             if (restart)
+            {
+                foreach (Form device_form in active_device_forms.Values.ToList())
+                    device_form.Close();
+                active_device_forms.Clear();
+
+                foreach (Form sample_form in active_sample_data_forms.ToList())
+                    sample_form.Close();
+                active_sample_data_forms.Clear();
+
+                foreach (Form messagebox in active_messageboxes.ToList())
+                    messagebox.Close();
+                active_messageboxes.Clear();
+
                 return;
+            }
 
             Dep_Config.EndConnection();
             Dep_Browser_Listener.initiate_shutdown = true;

@@ -93,7 +93,12 @@ namespace BraraTra.Tests
                 Assert.Equal(System.Data.ConnectionState.Open, App.Connection().State);
                 Assert.False(Dep_Browser_Listener.initiate_shutdown);
 
+                // Quitting leaves the windows to Application.Exit, which a hiding device window must not cancel
+                form_device device_window = new form_device(DeviceWindowTests.Device("QUITDEV"));
+                Program.active_device_forms["QUITDEV"] = device_window;
                 Program.InitiateShutdown(false);
+                Program.active_device_forms.Remove("QUITDEV");
+                Assert.False(device_window.simply_hide);
                 Assert.False(UI.Field<bool>(typeof(Program), "restart_requested"));
                 Assert.Equal(System.Data.ConnectionState.Closed, App.Connection().State);
                 Assert.True(Dep_Browser_Listener.initiate_shutdown);

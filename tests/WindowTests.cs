@@ -175,7 +175,7 @@ namespace BraraTra.Tests
     public class DeviceWindowTests
     {
         // A CCFv1 device whose port search is stopped: its frames are handed in as the port would
-        static Dep_Device_CCFv1 Device(string id)
+        internal static Dep_Device_CCFv1 Device(string id)
         {
             Dep_Device_CCFv1 device = new Dep_Device_CCFv1(260, id);
             ((System.Timers.Timer)typeof(Dep_Device).GetProperty("timer_find_device", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device)).Stop();
