@@ -198,7 +198,7 @@ namespace BraraTra.Tests
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             process = Process.Start(start);
-            process.StandardOutput.ReadLine();
+            while (!process.StandardOutput.ReadLine().StartsWith("Device cloud listening")) { }
             Environment.SetEnvironmentVariable(Dep_Server_APIs.server_setting, "http://127.0.0.1:" + port);
         }
 
