@@ -282,6 +282,8 @@ namespace BraraTra.Tests
                 form_device form = Window(device);
                 // A port that is not open: the read request reaches the device, whose write then fails
                 typeof(Dep_Device).GetProperty("active_port", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, new System.IO.Ports.SerialPort("COM262"));
+                // A device still being validated holds the status window's rescan, which finds no port here and would drop it
+                Program.active_device_manager.devices_pending[260] = "WEBDEV";
                 Program.active_device_manager.devices_valid["WEBDEV"] = device;
                 Program.active_device_forms["WEBDEV"] = form;
                 try
@@ -300,6 +302,7 @@ namespace BraraTra.Tests
                 finally
                 {
                     Program.active_device_manager.devices_valid.Remove("WEBDEV");
+                    Program.active_device_manager.devices_pending.Remove(260);
                     Program.active_device_forms.Remove("WEBDEV");
                     form.Close();
                 }
