@@ -164,6 +164,29 @@ namespace BraraTra.Tests
                         Assert.Equal(first_token, Dep_Config.servertoken);
                         UI.Wait(Dep_Server_Polling.SyncWithLive(CancellationToken.None).ContinueWith(t => true));
                         Assert.Equal(new List<string> { "Series A/renamed=1800" }, Samples("DEV1"));
+
+                        // An edit and a series rename here, then the other file deletes that series:
+                        // this file's older rows must not bring it back. last_changed and the sync
+                        // time are compared by the second
+                        UI.Idle(1100);
+                        Dep_Device device = new Dep_Device() { device_id = "DEV1" };
+                        string renamed = Dep_Config.RetrieveSampleData("DEV1")[0]["HiddenID"];
+                        Assert.True(UI.Wait(Dep_Config.UpdateSampleEntry(device, new Dictionary<string, string>() { { "series", "Series A" }, { "sample", "renamed" }, { "verify", renamed } }, new Dictionary<string, string>() { { "exp_misc", "edited" } })));
+                        Assert.True(UI.Wait(Dep_Config.UpdateSeriesEntry(device, "Series A", 4, "Series B")));
+
+                        App.UseDataFile(second_file);
+                        Dep_Config.LoadConfigFile();
+                        UI.Wait(Dep_Server_Polling.SyncWithLive(CancellationToken.None).ContinueWith(t => true));
+                        Assert.Equal(new List<string> { "Series B/renamed=1800" }, Samples("DEV1"));
+                        Assert.True(UI.Wait(Dep_Config.UpdateSeriesEntry(device, "Series B", 5)));
+
+                        foreach (string file in new[] { first_file, second_file })
+                        {
+                            App.UseDataFile(file);
+                            Dep_Config.LoadConfigFile();
+                            UI.Wait(Dep_Server_Polling.SyncWithLive(CancellationToken.None).ContinueWith(t => true));
+                            Assert.Empty(Samples("DEV1"));
+                        }
                     }
                     finally
                     {
