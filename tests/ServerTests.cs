@@ -178,9 +178,12 @@ namespace BraraTra.Tests
                         Dep_Config.LoadConfigFile();
                         UI.Wait(Dep_Server_Polling.SyncWithLive(CancellationToken.None).ContinueWith(t => true));
                         Assert.Equal(new List<string> { "Series B/renamed=1800" }, Samples("DEV1"));
+                        // Deleted while this file's sync is off, later than the rename: its next sync carries it
+                        UI.Idle(1100);
+                        Dep_Config.sync_enabled = 4;
                         Assert.True(UI.Wait(Dep_Config.UpdateSeriesEntry(device, "Series B", 5)));
 
-                        foreach (string file in new[] { first_file, second_file })
+                        foreach (string file in new[] { second_file, first_file })
                         {
                             App.UseDataFile(file);
                             Dep_Config.LoadConfigFile();
