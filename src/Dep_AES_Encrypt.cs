@@ -149,10 +149,10 @@ namespace BraraTra
 
         public static string CalculateMD5Hash(string input)
         {
-            MD5 md5 = MD5.Create();
-
             byte[] inputBytes = Encoding.ASCII.GetBytes(input);
-            byte[] hash = md5.ComputeHash(inputBytes);
+            byte[] hash;
+            using (MD5 md5 = MD5.Create())
+                hash = md5.ComputeHash(inputBytes);
 
             StringBuilder sb = new StringBuilder();
 

@@ -287,12 +287,15 @@ namespace BraraTra
             s.Parameters.AddWithValue("@user", user_fallback);
 
             SQLiteDataReader r = s.ExecuteReader();
+            s.Dispose();
             if (r.HasRows)
             {
                 r.Read();
                 if (!int.TryParse(r["sync_enabled"].ToString(), out int se)) { se = 0; }
+                r.Close();
                 return se;
             }
+            r.Close();
 
             return 1;
         }
@@ -375,6 +378,8 @@ namespace BraraTra
                 }
                 Console.WriteLine("");
             }
+            r.Close();
+            s.Dispose();
         }
         /// <summary>
         /// Mode 4 copies the active rows of a series under seriesName_new. Mode 5 deactivates a
@@ -814,7 +819,7 @@ namespace BraraTra
                 payload_info["device"] = device.device_id;
                 payload_info["sample"] = sampleName;
                 payload_info["series"] = seriesName;
-                payload_info["user"] = currentuser;
+                payload_info["user"] = user_fallback;
                 payload_info["mode"] = modification_mode.ToString();
 
                 //upload
@@ -872,12 +877,12 @@ namespace BraraTra
                 // For each user, device and series, only the row with the highest uID is returned,
                 // which is the one inserted last. retrieve_all drops the device filter.
                 series_names = new SQLiteCommand("SELECT recordTime, seriesName, device FROM sample WHERE uID in (SELECT max(uID) FROM sample WHERE user = @user AND active = TRUE GROUP BY user || device || seriesName) ORDER BY recordTime DESC, seriesName ASC", conn);
-                series_names.Parameters.AddWithValue("@user", currentuser);
+                series_names.Parameters.AddWithValue("@user", user_fallback);
             }
             else
             {
                 series_names = new SQLiteCommand("SELECT recordTime, seriesName, device FROM sample WHERE uID in (SELECT max(uID) FROM sample WHERE user = @user AND device = @device AND active = TRUE GROUP BY user || device ||seriesName) ORDER BY recordTime DESC, seriesName ASC", conn);
-                series_names.Parameters.AddWithValue("@user", currentuser);
+                series_names.Parameters.AddWithValue("@user", user_fallback);
                 series_names.Parameters.AddWithValue("@device", deviceID);
             }
 
@@ -918,7 +923,7 @@ namespace BraraTra
 
             SQLiteCommand s = new SQLiteCommand(v, conn);
             string user_fallback = currentuser!=null?currentuser:local_user;
-            s.Parameters.AddWithValue("@user", currentuser);
+            s.Parameters.AddWithValue("@user", user_fallback);
             s.Parameters.AddWithValue("@device", deviceID);
             if (seriesName.Length > 0) { s.Parameters.AddWithValue("@seriesName", encrypted_seriesName); }
             SQLiteDataReader r = s.ExecuteReader();
@@ -948,7 +953,8 @@ namespace BraraTra
                         seriesname = Dep_AES_Encrypt.DecryptStringAES(r["misc"].ToString());
                         returnDat.Last()["exp_misc"] = seriesname;
                     }
-                    catch(Exception) { continue; }
+                    // A row with a field that does not decrypt is left out, as RetrieveSeriesList does.
+                    catch(Exception) { returnDat.RemoveAt(returnDat.Count - 1); continue; }
 
                     returnDat.Last()["Standard Deviation"] = r["std"].ToString();
                     if (includeHiddenId) { returnDat.Last()["HiddenID"] = r["verify"].ToString(); }
@@ -995,6 +1001,7 @@ namespace BraraTra
 
                 if (DateTime.TryParse(r.GetValue(0).ToString(), out date))
                 {
+                    r.Close();
                     return date;
                 }
             }
@@ -1018,6 +1025,7 @@ namespace BraraTra
 
                 if (int.TryParse(r.GetValue(0).ToString(), out id))
                 {
+                    r.Close();
                     return id;
                 }
             }
