@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,8 +84,9 @@ namespace BraraTra
             // that needs another try re-enables it.
             this.timer_find_device.Enabled = false;
 
-            // Gives up after conn_max + 1 failed opens (counts 0 through 10). device_valid -1
-            // tells the manager to dispose the device and clear its pending entry.
+            // Gives up after conn_max + 1 attempts (counts 0 through 10), each a failed open or an
+            // open whose greeting, wake or registers failed. device_valid -1 tells the manager to
+            // dispose the device and clear its pending entry.
             if (this.conn_attempts > conn_max)
             {
                 this.device_valid = -1;
@@ -106,6 +108,7 @@ namespace BraraTra
 
                     cur_port.DataReceived += ValidateDevicePassword;
                     // Leaves the timer off; the greeting handler decides whether to retry.
+                    this.conn_attempts++;
                     return;
                 }
             }
@@ -145,7 +148,7 @@ namespace BraraTra
             {
                 this.device_startup_log.Add("[" + DateTime.Now.ToString() + "]: Device type did not match CCFv1");
 
-                // A mismatch closes this port and retries through the timer without counting
+                // A mismatch closes this port and retries through the timer; the open counted
                 // towards conn_max.
                 sp.Close();
                 this.timer_find_device.Enabled = true;
@@ -155,11 +158,11 @@ namespace BraraTra
         }
 
         /// <summary>
-        /// Polls every 250 ms up to wake_max times, about 2.5 s. wake_attempts is never reset, so
-        /// later wake cycles of the same object get only the polls that are left.
+        /// Polls every 250 ms up to wake_max times, about 2.5 s, on every wake cycle.
         /// </summary>
         private async void ValidateDeviceWakeup()
         {
+            this.wake_attempts = 0;
             while (this.wake_attempts < wake_max)
             {
                 this.serialBuffer += this.active_port.ReadExisting();
@@ -294,13 +297,13 @@ namespace BraraTra
                 return;
             }
 
-            // Expects "cData<pos>:<neg>". Parsing follows the current culture's decimal separator.
-            // A missing second value throws and is logged as invalid.
+            // Expects "cData<pos>:<neg>" with a period as the decimal separator, whatever the
+            // culture. A missing second value throws and is logged as invalid.
             string[] nums = input.Replace("cData", "").Split(':');
             try
             {
-                float pos = float.Parse(nums[0]);
-                float neg = float.Parse(nums[1]);
+                float pos = float.Parse(nums[0], CultureInfo.InvariantCulture);
+                float neg = float.Parse(nums[1], CultureInfo.InvariantCulture);
 
                 // Difference scaled by a million, e.g. pos 0.0125 and neg 0.0100 give about 2500.
                 // A negative difference is stored as 0.

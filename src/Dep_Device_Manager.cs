@@ -67,62 +67,67 @@ namespace BraraTra
 
         public void InitializeDevices()
         {
-            // No new scan while a device is still being validated, so a port is never opened twice
-            // at once.
-            if (this.devices_pending.Count > 0)
+            // Device validation changes both dictionaries from the device's own thread, so every
+            // walk over them and that change hold the same lock.
+            lock (this.devices_valid)
             {
-                return;
-            }
-
-            ListDevices();
-
-            // check if a device is disconnected while active (value : port is present but chip ID does not match active device list)
-            for (int ind = this.devices_valid.Count - 1; ind >= 0; ind--)
-            {
-                // Walked backwards by index because entries are removed from devices_valid inside
-                // the loop.
-                Dep_Device sv_d = this.devices_valid.ElementAt(ind).Value;
-                if (this.devices_possible == null || this.devices_possible.Count == 0 || !this.devices_possible.ContainsKey(sv_d.device_port_int))
+                // No new scan while a device is still being validated, so a port is never opened twice
+                // at once.
+                if (this.devices_pending.Count > 0)
                 {
-                    Dep_Config.UpdateDeviceEntry(sv_d);
-
-                    Dictionary<string, string> google = new Dictionary<string, string>();
-                    google["mode"] = "remove";
-                    google["id"] = sv_d.device_id;
-                    Dep_Browser_Listener.WriteToClientBrowser("device", google);
-
-                    // The state is set to -1 before Dispose so DeviceStateChange subscribers see
-                    // the disconnect.
-                    sv_d.device_state = -1;
-                    sv_d.Dispose();
-
-                    this.devices_valid.Remove(sv_d.device_id);
-                    Console.WriteLine("Active device list missing " + sv_d.device_name);
+                    return;
                 }
-            }
 
-            if (this.devices_possible == null || this.devices_possible.Count == 0) {
-                return;
-            }
+                ListDevices();
 
-            // check if a device is connected while inactive (value : port is present and validator flag is not set or device not already pending)
-            foreach (KeyValuePair<int, Dictionary<string, string>> connDev in this.devices_possible)
-            {
-                if (connDev.Value.ContainsKey("ChipID") && connDev.Value.ContainsKey("Description") && !this.devices_valid.ContainsKey(connDev.Value["ChipID"]) && !this.devices_pending.ContainsKey(connDev.Key))
+                // check if a device is disconnected while active (value : port is present but chip ID does not match active device list)
+                for (int ind = this.devices_valid.Count - 1; ind >= 0; ind--)
                 {
-                    string desc = connDev.Value["Description"];
+                    // Walked backwards by index because entries are removed from devices_valid inside
+                    // the loop.
+                    Dep_Device sv_d = this.devices_valid.ElementAt(ind).Value;
+                    if (this.devices_possible == null || this.devices_possible.Count == 0 || !this.devices_possible.ContainsKey(sv_d.device_port_int))
+                    {
+                        Dep_Config.UpdateDeviceEntry(sv_d);
 
-                    if (desc == "CytoCite Fluorometer")
-                    {
-                        // The device starts its own port search in the constructor. It is tracked
-                        // only through devices_pending until it raises DeviceValidityChange.
-                        Dep_Device_CCFv1 cur_dev = new Dep_Device_CCFv1(connDev.Key, connDev.Value["ChipID"]);
-                        cur_dev.DeviceValidityChange += ValidateDevices;
-                        this.devices_pending.Add(connDev.Key, connDev.Value["ChipID"]);
+                        Dictionary<string, string> google = new Dictionary<string, string>();
+                        google["mode"] = "remove";
+                        google["id"] = sv_d.device_id;
+                        Dep_Browser_Listener.WriteToClientBrowser("device", google);
+
+                        // The state is set to -1 before Dispose so DeviceStateChange subscribers see
+                        // the disconnect.
+                        sv_d.device_state = -1;
+                        sv_d.Dispose();
+
+                        this.devices_valid.Remove(sv_d.device_id);
+                        Console.WriteLine("Active device list missing " + sv_d.device_name);
                     }
-                    else
+                }
+
+                if (this.devices_possible == null || this.devices_possible.Count == 0) {
+                    return;
+                }
+
+                // check if a device is connected while inactive (value : port is present and validator flag is not set or device not already pending)
+                foreach (KeyValuePair<int, Dictionary<string, string>> connDev in this.devices_possible)
+                {
+                    if (connDev.Value.ContainsKey("ChipID") && connDev.Value.ContainsKey("Description") && !this.devices_valid.ContainsKey(connDev.Value["ChipID"]) && !this.devices_pending.ContainsKey(connDev.Key))
                     {
-                        Console.WriteLine("Unrecognized instrument");
+                        string desc = connDev.Value["Description"];
+
+                        if (desc == "CytoCite Fluorometer")
+                        {
+                            // The device starts its own port search in the constructor. It is tracked
+                            // only through devices_pending until it raises DeviceValidityChange.
+                            Dep_Device_CCFv1 cur_dev = new Dep_Device_CCFv1(connDev.Key, connDev.Value["ChipID"]);
+                            cur_dev.DeviceValidityChange += ValidateDevices;
+                            this.devices_pending.Add(connDev.Key, connDev.Value["ChipID"]);
+                        }
+                        else
+                        {
+                            Console.WriteLine("Unrecognized instrument");
+                        }
                     }
                 }
             }
@@ -135,31 +140,37 @@ namespace BraraTra
         /// </summary>
         private void ValidateDevices(object sender, Dep_Device.DeviceUpdateEventArg e)
         {
-            Dep_Device valid_device = sender as Dep_Device;
-
-            if (e.NewDeviceProperty == 1)
-                this.devices_valid.Add(valid_device.device_id, valid_device);
-            else
-                valid_device.Dispose();
-
-            // Matched by value because devices_pending is keyed by port, not chip ID.
-            for (int ind = this.devices_pending.Count - 1; ind >= 0; ind--)
+            lock (this.devices_valid)
             {
-                if(this.devices_pending.ElementAt(ind).Value == valid_device.device_id)
-                    this.devices_pending.Remove(this.devices_pending.ElementAt(ind).Key);
+                Dep_Device valid_device = sender as Dep_Device;
+
+                if (e.NewDeviceProperty == 1)
+                    this.devices_valid.Add(valid_device.device_id, valid_device);
+                else
+                    valid_device.Dispose();
+
+                // Matched by value because devices_pending is keyed by port, not chip ID.
+                for (int ind = this.devices_pending.Count - 1; ind >= 0; ind--)
+                {
+                    if(this.devices_pending.ElementAt(ind).Value == valid_device.device_id)
+                        this.devices_pending.Remove(this.devices_pending.ElementAt(ind).Key);
+                }
             }
         }
 
         public void DisconnectAll()
         {
-            foreach(KeyValuePair<string, Dep_Device> i in this.devices_valid)
+            lock (this.devices_valid)
             {
-                Dep_Config.UpdateDeviceEntry(i.Value);
-                i.Value.Dispose();
-            }
+                foreach(KeyValuePair<string, Dep_Device> i in this.devices_valid)
+                {
+                    Dep_Config.UpdateDeviceEntry(i.Value);
+                    i.Value.Dispose();
+                }
 
-            // Cleared after the loop because the dictionary cannot change during foreach.
-            this.devices_valid.Clear();
+                // Cleared after the loop because the dictionary cannot change during foreach.
+                this.devices_valid.Clear();
+            }
         }
 
         /// <summary>
