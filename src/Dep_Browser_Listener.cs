@@ -80,6 +80,9 @@ namespace BraraTra
                     DisposeListener();
                 });
 
+                // The thread waits in AcceptTcpClient until a browser connects, so it must not
+                // keep the process alive once the program ends.
+                thread.IsBackground = true;
                 thread.Start();
             }
             catch (Exception)
@@ -125,10 +128,12 @@ namespace BraraTra
                             }
                         }
 
-                        if (theBodyLen != -1 && chuck.IndexOf("\r\n\r\n") != -1)
+                        // The end of the header is looked for in all that was read, since it may
+                        // straddle two reads
+                        if (theBodyLen != -1 && rawHTTPRequest.IndexOf("\r\n\r\n") != -1)
                         {
                             // This is the last of the header
-                            string[] h = chuck.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
+                            string[] h = rawHTTPRequest.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
                             string body = string.Join("\r\n\r\n", h.Skip(1));
 
                             rExp = (int)Math.Ceiling((theBodyLen - body.Length) / (double)readBuffer.Length);
@@ -191,9 +196,9 @@ namespace BraraTra
                                         
                                         SendAllActiveDevices();
                                     }
-
-                                    theResponse = ReplyEventBuffer(theRequest, client);
                                 }
+
+                                theResponse = ReplyEventBuffer(theRequest, client);
 
                                 break;
                             }                                
@@ -276,16 +281,17 @@ namespace BraraTra
             catch (System.IO.IOException)
             {
                 Console.WriteLine("User disconnected web browser");
-                // Pass
+                client.Close();
             }
             catch (System.Net.Sockets.SocketException)
             {
                 Console.WriteLine("User disconnected web browser");
-                // Pass
+                client.Close();
             }
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                client.Close();
             }
         }
 
@@ -344,8 +350,12 @@ namespace BraraTra
                 Thread.Sleep(500);
             }
 
-            string evToSend = browser_buffer.ToString();
-            browser_buffer.Clear();
+            string evToSend;
+            lock (browser_buffer)
+            {
+                evToSend = browser_buffer.ToString();
+                browser_buffer.Clear();
+            }
 
             theResponse.body = evToSend;
             theResponse.contentLength = evToSend.Length;
@@ -364,25 +374,36 @@ namespace BraraTra
             {
                 string buffered = JsonConvert.SerializeObject(message);
 
-                browser_buffer.Append("event: " + event_type);
-                browser_buffer.AppendLine();
-                browser_buffer.Append("data: " + buffered);
-                browser_buffer.AppendLine();
+                // Events come from device, window and request threads alike
+                lock (browser_buffer)
+                {
+                    browser_buffer.Append("event: " + event_type);
+                    browser_buffer.AppendLine();
+                    browser_buffer.Append("data: " + buffered);
+                    browser_buffer.AppendLine();
+                }
 
-                if (browser_direct_client == null || browser_direct_client_stream == null || !browser_direct_client.Connected)
+                // Taken once, since a long-poll request may close and clear them meanwhile
+                TcpClient direct_client = browser_direct_client;
+                StreamWriter direct_stream = browser_direct_client_stream;
+                if (direct_client == null || direct_stream == null || !direct_client.Connected)
                     return false;
 
-                browser_direct_client_stream.WriteLine("event: " + event_type);
-                browser_direct_client_stream.WriteLine("data: " + buffered);
+                direct_stream.WriteLine("event: " + event_type);
+                direct_stream.WriteLine("data: " + buffered);
 
                 // Need seperation of events with two new-lines
-                browser_direct_client_stream.WriteLine("");
+                direct_stream.WriteLine("");
 
                 Console.WriteLine("Sending to client");
 
-                browser_direct_client_stream.Flush();
+                direct_stream.Flush();
             }
             catch(System.IO.IOException)
+            {
+               return false;
+            }
+            catch(ObjectDisposedException)
             {
                return false;
             }
@@ -400,10 +421,14 @@ namespace BraraTra
 
             toSend["mode"] = "add";
 
-            foreach(KeyValuePair<string, Dep_Device> dv in Program.active_device_manager.devices_valid)
+            // A device that validates meanwhile changes the list from its own thread
+            lock (Program.active_device_manager.devices_valid)
             {
-                // Can send more than the ID
-                send_all.Add(dv.Value.device_id);
+                foreach(KeyValuePair<string, Dep_Device> dv in Program.active_device_manager.devices_valid)
+                {
+                    // Can send more than the ID
+                    send_all.Add(dv.Value.device_id);
+                }
             }
 
             toSend["id"] = JsonConvert.SerializeObject(send_all);
@@ -702,9 +727,10 @@ namespace BraraTra
             {
                 // Only require http type (1.0 or 1.1) and code (defined in this class contractually)
                 // Everything else is optional for this simple server
+                // An empty body is a valid reply of length 0
                 if (string.IsNullOrWhiteSpace(httpType) || string.IsNullOrWhiteSpace(httpCode)
                     || contentLength == -1
-                    || string.IsNullOrWhiteSpace(body) || contentLength != body.Length)
+                    || body == null || contentLength != body.Length)
                     return false;
 
                 StringBuilder sbMsg = new StringBuilder();

@@ -51,7 +51,7 @@ namespace BraraTra
             }
             while (restart_requested);
 
-            // The listener thread stays blocked in AcceptTcpClient, so the process is ended here
+            // Ends the process, with the listener thread still waiting in AcceptTcpClient
             Environment.Exit(0);
         }
 

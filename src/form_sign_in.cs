@@ -22,6 +22,11 @@ namespace BraraTra
     /// </summary>
     private int validation_state = 0;
     /// <summary>
+    /// Set while a lookup of either step waits for the server, so a second Enter or click on the
+    /// button meanwhile sends nothing and can't switch the panel twice.
+    /// </summary>
+    private bool validation_busy = false;
+    /// <summary>
     /// This is the X of whichever panel is showing. panel_account starts here, and SliderTick snaps
     /// the arriving panel to it.
     /// </summary>
@@ -299,8 +304,11 @@ namespace BraraTra
           System.Drawing.Pen new_line_style = ((System.Windows.Forms.Control)sender).Focused ?
             new System.Drawing.Pen(System.Drawing.Color.FromArgb(0, 102, 204)) : new System.Drawing.Pen(System.Drawing.Brushes.Black);
           g.DrawRectangle ( new_line_style, 0, 0, userinput_bmp.Width - 1, userinput_bmp.Height - 1 );
+          new_line_style.Dispose();
         }
+        System.Drawing.Image old_border = pb_border.Image;
         pb_border.Image = userinput_bmp;
+        if (old_border != null) { old_border.Dispose(); }
       }
     }
 
@@ -542,9 +550,16 @@ namespace BraraTra
       cancel_token.CancelAfter(60000);
       // The sync runs on a pool thread, and the await resumes on the UI thread, so the Interval
       // change below happens on the thread that owns the timer.
-      await System.Threading.Tasks.Task.Run(async () => {
-        await Dep_Server_Polling.SyncWithLive(cancel_token.Token);
-      }, cancel_token.Token);
+      // A sync that fails or is cancelled still finishes the form; the status window checks again.
+      try
+      {
+        await System.Threading.Tasks.Task.Run(async () => {
+          await Dep_Server_Polling.SyncWithLive(cancel_token.Token);
+        }, cancel_token.Token);
+      } catch (Exception ex)
+      {
+        Console.WriteLine(ex.ToString());
+      }
 
       finish_load.Interval = 35;
     }
@@ -588,6 +603,8 @@ namespace BraraTra
 
     async void ValidateAccount (string account_name)
     {
+      if (validation_busy) { return; }
+
       // The placeholder text counts as empty, just like blank input.
       string attempt_user = ((string)account_name).Trim();
       if (attempt_user.Length == 0 || attempt_user == default_text_email) {
@@ -601,6 +618,7 @@ namespace BraraTra
         // Every failure path below passes a non-empty message to ShowErrorMessage, which puts
         // "Next" back.
         DrawCustomButton ("Verifying");
+        validation_busy = true;
         apiReturn = await Dep_Server_APIs.CallAPI(
           "https://devices.vendor.example/api/fetch-user", 
           new System.Collections.Generic.Dictionary<string, string>(){
@@ -610,6 +628,9 @@ namespace BraraTra
       {
         ShowErrorMessage(Dep_Server_APIs.GenericAPIFailure);
         return;
+      } finally
+      {
+        validation_busy = false;
       }
 
       if (apiReturn.Length == 0)
@@ -618,9 +639,17 @@ namespace BraraTra
         return;
       }
 
-      // The reply must be a flat JSON object with string values. A missing "error" key means
-      // success.
-      System.Collections.Generic.Dictionary<string,string> apiJson = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string,string>>(apiReturn); 
+      // The reply must be a flat JSON object with string values; a reply that does not parse as
+      // one shows the generic failure. A missing "error" key means success.
+      System.Collections.Generic.Dictionary<string,string> apiJson;
+      try
+      {
+        apiJson = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string,string>>(apiReturn); 
+      } catch (Exception)
+      {
+        ShowErrorMessage(Dep_Server_APIs.GenericAPIFailure);
+        return;
+      }
       if (apiJson.ContainsKey("error"))
       {
         string errorMsg = "";
@@ -669,6 +698,8 @@ namespace BraraTra
     
     async void ValidatePassword (string password)
     {
+      if (validation_busy) { return; }
+
       // The password step needs the email accepted in the first step.
       if (acc_user.Trim().Length == 0) {
         ShowErrorMessage(Dep_Server_APIs.GenericAPIFailure);
@@ -696,6 +727,7 @@ namespace BraraTra
         Dep_Config.currentuser = acc_user;
         string encrypted_pass = Dep_AES_Encrypt.EncryptStringAES(attempt_pass, false);
         Dep_Config.currentuser = currentuser;
+        validation_busy = true;
         apiReturn = await Dep_Server_APIs.CallAPI(
           "https://devices.vendor.example/api/authenticate-user", 
           new System.Collections.Generic.Dictionary<string,string>(){
@@ -710,6 +742,9 @@ namespace BraraTra
       {
         ShowErrorMessage(Dep_Server_APIs.GenericAPIFailure);
         return;
+      } finally
+      {
+        validation_busy = false;
       }
 
       if (apiReturn.Length == 0)
@@ -717,7 +752,14 @@ namespace BraraTra
         ShowErrorMessage(Dep_Server_APIs.GenericAPIFailure);
         return;
       }
-      apiJson = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string,string>>(apiReturn);
+      try
+      {
+        apiJson = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string,string>>(apiReturn);
+      } catch (Exception)
+      {
+        ShowErrorMessage(Dep_Server_APIs.GenericAPIFailure);
+        return;
+      }
       
       if (apiJson.ContainsKey("error"))
       {

@@ -703,7 +703,10 @@ namespace BraraTra
         /// </summary>
         private void InitializeDevicePolling()
         {
-            // Start polling the devices.
+            // Start polling the devices. An earlier connection check's timer is disposed first, so
+            // only one polls.
+            if (timer_device_status != null)
+                timer_device_status.Dispose();
             timer_device_status = new System.Windows.Forms.Timer();
             // This ticks once a second, and each tick rescans devices through InitializeDevices.
             timer_device_status.Interval = 1000;
@@ -848,10 +851,12 @@ namespace BraraTra
                 }
             }
 
-            // Add valid devices.
-            foreach (var dev in Program.active_device_manager.devices_valid)
-                if (!status_device_list_valid.ContainsKey(dev.Key) && dev.Value.device_valid == (int)Global_DeviceValidity.VALID)
-                    status_device_list_valid.Add(dev.Value.device_id, dev.Value.device_name);
+            // Add valid devices. A device that validates meanwhile changes the manager's list from
+            // its own thread, so the walk holds the manager's lock.
+            lock (Program.active_device_manager.devices_valid)
+                foreach (var dev in Program.active_device_manager.devices_valid)
+                    if (!status_device_list_valid.ContainsKey(dev.Key) && dev.Value.device_valid == (int)Global_DeviceValidity.VALID)
+                        status_device_list_valid.Add(dev.Value.device_id, dev.Value.device_name);
 
             // Display the new list if need be.
             if (status_device_list_valid.Count > 0)
@@ -861,8 +866,10 @@ namespace BraraTra
                     panel_device_list.Controls["device_list_label"].Dispose();
 
                 // Only devices without a link yet get a row. Its y comes from the panel's control
-                // count, which relies on the placeholder label having been disposed above.
-                foreach (var dev in status_device_list_valid)
+                // count, which relies on the placeholder label having been disposed above. The walk
+                // goes over a copy, since another tick may change the list while this one waits
+                // for the device's registration.
+                foreach (var dev in status_device_list_valid.ToList())
                 {
                     if (panel_device_list.Controls.Find("linklabel_d" + dev.Key, true).Length == 0)
                     {

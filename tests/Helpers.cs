@@ -15,7 +15,36 @@ using Xunit;
 
 namespace BraraTra.Tests
 {
-    // Every test body runs on one UI thread with a WinForms message loop, as the program does
+    // Posts as WinForms does, but keeps what a posted callback throws. Mono's BeginInvoke drops
+    // it, where .NET raises it on the UI thread: an async void handler that fails ends the program
+    class CrashRecordingContext : SynchronizationContext
+    {
+        public static readonly ConcurrentQueue<Exception> thrown = new ConcurrentQueue<Exception>();
+        readonly SynchronizationContext ui;
+
+        public CrashRecordingContext(SynchronizationContext ui)
+        {
+            this.ui = ui;
+        }
+
+        public override void Post(SendOrPostCallback callback, object state)
+        {
+            ui.Post(s => { try { callback(s); } catch (Exception e) { thrown.Enqueue(e); } }, state);
+        }
+
+        public override void Send(SendOrPostCallback callback, object state)
+        {
+            ui.Send(callback, state);
+        }
+
+        public override SynchronizationContext CreateCopy()
+        {
+            return new CrashRecordingContext(ui);
+        }
+    }
+
+    // Every test body runs on one UI thread with a WinForms message loop, as the program does; a
+    // handler that fails meanwhile fails the test
     static class UI
     {
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
@@ -25,7 +54,8 @@ namespace BraraTra.Tests
         {
             Thread t = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new CrashRecordingContext(new WindowsFormsSynchronizationContext()));
                 while (true)
                 {
                     if (work.TryTake(out Action next, 10))
@@ -47,6 +77,8 @@ namespace BraraTra.Tests
                 work.Add(() => { try { App.Setup(); body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
                 done.Wait();
             }
+            if (error == null && CrashRecordingContext.thrown.TryDequeue(out error))
+                throw new Exception("A handler failed on the UI thread", error);
             if (error != null)
                 ExceptionDispatchInfo.Capture(error).Throw();
         }
@@ -174,6 +206,43 @@ namespace BraraTra.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             return port;
+        }
+    }
+
+    // A faulty or slow device cloud: every call is answered after a delay with the body that
+    // reply gives for its path
+    class ScriptedServer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+
+        public ScriptedServer(Func<string, string> reply, int delay_ms = 0)
+        {
+            int port = App.FreePort();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    Task answer = Task.Run(async () =>
+                    {
+                        await Task.Delay(delay_ms);
+                        byte[] body = System.Text.Encoding.UTF8.GetBytes(reply(context.Request.Url.AbsolutePath));
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    });
+                }
+            });
+            Environment.SetEnvironmentVariable(Dep_Server_APIs.server_setting, "http://127.0.0.1:" + port);
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+            Environment.SetEnvironmentVariable(Dep_Server_APIs.server_setting, App.no_server);
         }
     }
 

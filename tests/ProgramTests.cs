@@ -33,13 +33,17 @@ namespace BraraTra.Tests
             });
         }
 
-        internal static string Post(string body, bool read_one_event = false)
+        // header_length pads the header to that many bytes, its blank line not counted
+        internal static string Post(string body, bool read_one_event = false, int header_length = 0)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", Dep_Browser_Listener.active_port))
             {
                 NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = 5000;
-                byte[] request = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+                string header = "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n";
+                if (header_length > 0)
+                    header += "X-Pad: " + new string('a', header_length - header.Length - 9) + "\r\n";
+                byte[] request = Encoding.ASCII.GetBytes(header + "\r\n" + body);
                 stream.Write(request, 0, request.Length);
 
                 StringBuilder reply = new StringBuilder();
@@ -72,8 +76,12 @@ namespace BraraTra.Tests
                 Assert.Contains("200 OK", poll);
                 Assert.Contains("data: {\"mode\":\"add\",\"id\":\"[]\"}", poll);
 
-                Assert.Equal("", Post("cmd=request_long_poll&isFirst=true&key=wrong"));
-                Assert.Equal("", Post("key=%21local"));
+                // The blank line after a 256-byte header comes in the listener's second read
+                Assert.Contains("data: {\"mode\":\"add\",\"id\":\"[]\"}", Post("cmd=request_long_poll&isFirst=true&key=%21local", false, 256));
+
+                // A refused or unknown request still gets a reply, with no body
+                Assert.Matches("^HTTP/1.1 200 OK\r?\nContent-length: 0\r?\n", Post("cmd=request_long_poll&isFirst=true&key=wrong"));
+                Assert.Matches("^HTTP/1.1 200 OK\r?\nContent-length: 0\r?\n", Post("key=%21local"));
             });
         }
 

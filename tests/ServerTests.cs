@@ -37,8 +37,12 @@ namespace BraraTra.Tests
                     Assert.Equal("Email cannot be empty!", ErrorText(form));
                     Submit(form, "value_username", "nobody@example.com");
                     UI.Pump(() => ErrorText(form).StartsWith("Email does not exist."));
+                    // Pressed twice before the lookup returns: the password step opens once and stays
                     Submit(form, "value_username", CloudServer.email);
+                    UI.Call(form, "UserSubmit", null, EventArgs.Empty);
                     UI.Pump(() => UI.Field<System.Windows.Forms.Panel>(form, "panel_pass").Left == 113);
+                    UI.Idle(500);
+                    Assert.Equal(113, UI.Field<System.Windows.Forms.Panel>(form, "panel_pass").Left);
 
                     Submit(form, "value_password", "");
                     Assert.Equal("Password cannot be empty!", ErrorText(form));
@@ -50,6 +54,26 @@ namespace BraraTra.Tests
 
                     Assert.Equal(CloudServer.email, Dep_Config.currentuser);
                     Assert.Equal(1, App.Count("SELECT count(*) FROM user WHERE active = TRUE AND user = '" + CloudServer.email + "'"));
+                }
+
+                // A server that answers with an error page, and a sync reply that lacks its fields
+                string account = "<html>Service error</html>";
+                using (new ScriptedServer(path => path.EndsWith("fetch-user") ? account : path.EndsWith("sync") ? "{}" : "<html>Service error</html>"))
+                {
+                    App.Reset();
+                    form_sign_in form = new form_sign_in();
+                    form.Show();
+                    Submit(form, "value_username", CloudServer.email);
+                    UI.Pump(() => ErrorText(form) == Dep_Server_APIs.GenericAPIFailure);
+
+                    account = "{\"response\":\"" + CloudServer.email + "\"}";
+                    Submit(form, "value_username", CloudServer.email);
+                    UI.Pump(() => UI.Field<System.Windows.Forms.Panel>(form, "panel_pass").Left == 113);
+                    Submit(form, "value_password", CloudServer.password);
+                    UI.Pump(() => ErrorText(form) == Dep_Server_APIs.GenericAPIFailure);
+
+                    UI.Call(form, "LoginSuccess");
+                    UI.Pump(() => form.IsDisposed);
                 }
             });
         }
@@ -108,8 +132,11 @@ namespace BraraTra.Tests
                     server.SignIn();
 
                 Assert.False(UI.Wait(Dep_Server_Polling.CheckServerStatus()));
+                System.Windows.Forms.Timer device_timer = UI.Field<System.Windows.Forms.Timer>(Program.active_form_sync, "timer_device_status");
                 CheckConnection();
                 UI.Pump(() => Text("label_status_server_conn_val") == "Service unavailable    ✘");
+                // The check starts device polling again in place of the earlier timer
+                Assert.False(device_timer.Enabled);
                 ServerTick();
                 Assert.Equal("Not syncing, server unavailable    ✘", Text("label_status_syncing"));
 
@@ -258,7 +285,7 @@ namespace BraraTra.Tests
 
                     string reply = ProgramTests.Post("cmd=request_key&param=" + Uri.EscapeDataString(CloudServer.email));
                     Assert.EndsWith("\n" + Dep_Browser_Listener.browser_verification_code, reply.TrimEnd());
-                    Assert.Equal("", ProgramTests.Post("cmd=request_key&param=someone%40example.com"));
+                    Assert.Matches("^HTTP/1.1 200 OK\r?\nContent-length: 0\r?\n", ProgramTests.Post("cmd=request_key&param=someone%40example.com"));
                 }
             });
         }

@@ -329,6 +329,49 @@ namespace BraraTra.Tests
         }
 
         [Fact]
+        public void StatusWindowListsEachValidDeviceWhileItsRegistrationWaits()
+        {
+            UI.Run(() =>
+            {
+                App.Reset("!local", 1);
+                Dep_Device_CCFv1 first = Device("TICKDEV1"), second = Device("TICKDEV2");
+                Frames(first, "cReg|32|1|1|43");
+                Frames(second, "cReg|32|1|1|43");
+                Panel list = UI.Field<Panel>(Program.active_form_sync, "panel_device_list");
+                using (new ScriptedServer(path => "{}", 1500))
+                {
+                    // A device still being validated holds the rescan, which finds no port here
+                    Program.active_device_manager.devices_pending[260] = "TICKDEV1";
+                    try
+                    {
+                        Program.active_device_manager.devices_valid["TICKDEV1"] = first;
+                        UI.Call(Program.active_form_sync, "StatusDeviceTick", null, EventArgs.Empty);
+                        // Another device validates and the timer ticks while the registration waits
+                        Program.active_device_manager.devices_valid["TICKDEV2"] = second;
+                        UI.Call(Program.active_form_sync, "StatusDeviceTick", null, EventArgs.Empty);
+                        UI.Idle(3500);
+                        Assert.Single(list.Controls.Find("linklabel_dTICKDEV1", true));
+                        Assert.Single(list.Controls.Find("linklabel_dTICKDEV2", true));
+                    }
+                    finally
+                    {
+                        Program.active_device_manager.devices_pending.Remove(260);
+                        foreach (string id in new[] { "TICKDEV1", "TICKDEV2" })
+                        {
+                            Program.active_device_manager.devices_valid.Remove(id);
+                            if (Program.active_device_forms.ContainsKey(id))
+                            {
+                                Program.active_device_forms[id].simply_hide = false;
+                                Program.active_device_forms[id].Close();
+                                Program.active_device_forms.Remove(id);
+                            }
+                        }
+                    }
+                }
+            });
+        }
+
+        [Fact]
         public void RegisterFramesValidateTheDevice()
         {
             Dep_Device_CCFv1 device = Device("REGDEV");
@@ -358,8 +401,15 @@ namespace BraraTra.Tests
             Assert.Equal("311804.78 (93.54%)", device.output_buffer["Standard Deviation"]);
             Assert.Equal(1, device.device_state);
 
+            // The instrument's decimal point is read as one under a culture with a decimal comma
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Frames(device, "cData0.5:0.25"); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(250000, device.sample_results.Last());
+
             device.output_buffer.Clear();
-            Frames(device, "cData0.5:0.25", "cDataEnd");
+            Frames(device, "cDataEnd");
             Assert.Equal("Failed to complete", device.output_buffer["Reading"]);
             Assert.Equal("Failed to complete", device.output_buffer["Standard Deviation"]);
         }
