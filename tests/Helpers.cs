@@ -192,9 +192,6 @@ namespace BraraTra.Tests
         public static void UseDataFile(string path)
         {
             Dep_Config.EndConnection();
-            // Readers the program leaves open keep the closed connection's lock until finalized
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             typeof(Dep_Config).GetField("config_file_path", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, path);
             Dep_Config.StartConnection();
         }
