@@ -91,7 +91,7 @@ namespace BraraTra
             // Never want to cache this result locally.
             // Deterministic bytes based on the current user name.
 
-            string msg = Dep_Config.currentuser != null ? Dep_Config.currentuser : "!local";
+            string msg = Dep_Config.currentuser != null ? Dep_Config.currentuser : Dep_Config.local_user;
 
             if (msg.Length < 1)
                 return null;

@@ -1223,10 +1223,10 @@ namespace BraraTra
                 case "conditions":
                     // A string's Length cannot exceed int.MaxValue, so conditions and misc always
                     // pass.
-                    if (test.Length > 2147483647) { passed = false; }
+                    if (test.Length > int.MaxValue) { passed = false; }
                     break;
                 case "misc":
-                    if (test.Length > 2147483647) { passed = false; }
+                    if (test.Length > int.MaxValue) { passed = false; }
                     break;
             }
             return passed;

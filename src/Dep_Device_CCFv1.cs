@@ -231,7 +231,7 @@ namespace BraraTra
                 }
                 else
                 {
-                    this.device_startup_log.Add("[" + DateTime.Now.ToString() + "]: Error! Device did not initialize correctly! (" + input.Trim() + " <> cReg|32|1|1|43)");
+                    this.device_startup_log.Add("[" + DateTime.Now.ToString() + "]: Error! Device did not initialize correctly! (" + input.Trim() + " <> " + proper_ini_register + ")");
 
                     this.active_port.Close();
                     this.active_port = null;

@@ -53,7 +53,7 @@ namespace BraraTra
     // Draws all controls together
     void InitializeComponentCustom() {
       panel_account = new System.Windows.Forms.Panel(); {
-        panel_account.Location = new System.Drawing.Point(113, 140);
+        panel_account.Location = new System.Drawing.Point(left_edge, 140);
         panel_account.Size = new System.Drawing.Size(370, 130);
         panel_account.Name = "panel_account";
 
@@ -198,8 +198,9 @@ namespace BraraTra
       this.Controls.Add (panel_account);
 
       panel_pass = new System.Windows.Forms.Panel(); {
-        // 113 + 387 = 500 is past the right border at 486, so the password panel starts hidden.
-        panel_pass.Location = new System.Drawing.Point(113 + 387, 140);
+        // left_edge + 387 = 500 is past the right border at 486, so the password panel starts
+        // hidden.
+        panel_pass.Location = new System.Drawing.Point(left_edge + 387, 140);
         panel_pass.Size = new System.Drawing.Size(360, 130);
 
         System.Windows.Forms.Label label_pass_password = new System.Windows.Forms.Label(); {
@@ -333,9 +334,9 @@ namespace BraraTra
     void UseLocalAccount (object sender, EventArgs e) {
       // Offline use puts the same marker in every credential slot instead of tokens from the
       // service. It then calls UserLogin and closes without the sync view.
-      Dep_Config.clienttoken = "!local";
-      Dep_Config.servertoken = "!local";
-      Dep_Config.currentuser = "!local";
+      Dep_Config.clienttoken = Dep_Config.local_user;
+      Dep_Config.servertoken = Dep_Config.local_user;
+      Dep_Config.currentuser = Dep_Config.local_user;
       Dep_Config.sync_enabled = 4;
       Dep_Config.UserLogin();
       Close();
@@ -547,7 +548,7 @@ namespace BraraTra
       finish_load.Tick += new EventHandler(FinishSignInTick);
 
       System.Threading.CancellationTokenSource cancel_token = new System.Threading.CancellationTokenSource();
-      cancel_token.CancelAfter(60000);
+      cancel_token.CancelAfter((int)Program.server_timeouts.SYNC_ALL);
       // The sync runs on a pool thread, and the await resumes on the UI thread, so the Interval
       // change below happens on the thread that owns the timer.
       // A sync that fails or is cancelled still finishes the form; the status window checks again.

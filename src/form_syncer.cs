@@ -132,7 +132,7 @@ namespace BraraTra
             }
             pb_menu.Image = bitmap2;
             // This matches light_gray so the glyph blends into the header; MenuMouseLeave restores
-            // the same 239 grey.
+            // it.
             pb_menu.BackColor = light_gray;
         }
 
@@ -224,7 +224,7 @@ namespace BraraTra
         /// <param name="e">Event arguments.</param>
         private void MenuMouseLeave(object sender, EventArgs e)
         {
-            (sender as PictureBox).BackColor = Color.FromArgb(239, 239, 239);
+            (sender as PictureBox).BackColor = light_gray;
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace BraraTra
         {
             // The local offline account has no server sign-in, so asking to sign in from it goes
             // through sign-out and restart instead.
-            if (Dep_Config.currentuser == "!local")
+            if (Dep_Config.currentuser == Dep_Config.local_user)
             {
                 TriggerSignOut();
                 return;
@@ -357,16 +357,16 @@ namespace BraraTra
                 bool state_login = false;
                 // A missing token or the "!local" user means offline mode. A token left from an
                 // earlier online session keeps the user shown as signed in.
-                if (String.IsNullOrWhiteSpace(Dep_Config.clienttoken) || Dep_Config.currentuser == "!local")
+                if (String.IsNullOrWhiteSpace(Dep_Config.clienttoken) || Dep_Config.currentuser == Dep_Config.local_user)
                 {
                     // Temporary values to allow for offline initialization.
                     if (String.IsNullOrWhiteSpace(Dep_Config.clienttoken))
                     {
                         // "!local" is the sentinel for the offline account; TriggerSignIn and the
                         // branches here compare currentuser against it.
-                        Dep_Config.clienttoken = "!local";
-                        Dep_Config.servertoken = "!local";
-                        Dep_Config.currentuser = "!local";
+                        Dep_Config.clienttoken = Dep_Config.local_user;
+                        Dep_Config.servertoken = Dep_Config.local_user;
+                        Dep_Config.currentuser = Dep_Config.local_user;
                         // 4 shows as "using offline mode" in StatusServerTick.
                         Dep_Config.sync_enabled = 4;
                         Dep_Config.UserLogin();
@@ -410,7 +410,7 @@ namespace BraraTra
                     // Update the UI for server status.
                     SetConnectionStatusUI(true, false, "Not signed in.");
                 }
-                else if (Dep_Config.currentuser == "!local")
+                else if (Dep_Config.currentuser == Dep_Config.local_user)
                 {
                     Console.WriteLine("User is local");
                     // A local account stays offline even when the server is reachable.
