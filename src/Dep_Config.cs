@@ -402,13 +402,12 @@ namespace BraraTra
             }
 
             bool successfulDatabaseModification=false;
-            int modification_mode = mode;
 
             Dictionary<string, string> payload_info = new Dictionary<string, string>();
             payload_info["series"] = encrypted_seriesName;
             payload_info["user"] = user_fallback;
             payload_info["device"] = device.device_id;
-            payload_info["mode"] = modification_mode.ToString();
+            payload_info["mode"] = mode.ToString();
 
 
 
@@ -513,7 +512,7 @@ namespace BraraTra
                         Console.WriteLine(e.ToString());
                     }
                 }
-                payload_info["verify"] = Newtonsoft.Json.JsonConvert.SerializeObject(oldVerifytoNewVerify);
+                payload_info["verify"] = JsonConvert.SerializeObject(oldVerifytoNewVerify);
 
 
             }
@@ -647,7 +646,7 @@ namespace BraraTra
                             // A verify from the server is kept so the row keeps the identity the
                             // server knows. A duplicate verify breaks the UNIQUE constraint and
                             // rolls back the batch.
-                            string verify = sample_details.ContainsKey("verify") ? sample_details["verify"] : vtoken.ToString();
+                            string verify = sample_details.ContainsKey("verify") ? sample_details["verify"] : vtoken;
                             s4.Parameters.AddWithValue("@verify", verify);
                             // "Timestamp", "Device Id" and "Standard Deviation" are read without a
                             // ContainsKey check, so an entry lacking one throws and rolls back the
@@ -778,7 +777,7 @@ namespace BraraTra
                     s.Parameters.AddWithValue("@device", device.device_id);
                     // A caller-supplied verify is kept so the row keeps that identity. Otherwise
                     // the new GUID is used.
-                    string verify = sample_info.ContainsKey("verify") ? sample_info["verify"] : vtoken.ToString();
+                    string verify = sample_info.ContainsKey("verify") ? sample_info["verify"] : vtoken;
                     s.Parameters.AddWithValue("@verify", verify);
                     s.Parameters.AddWithValue("@recordTime", device.output_buffer["Timestamp"]);
                     s.Parameters.AddWithValue("@reading", reading);
@@ -800,7 +799,7 @@ namespace BraraTra
                 }
                 int success_row = s.ExecuteNonQuery();
                 s.Dispose();
-                payload_info["verify"] = Newtonsoft.Json.JsonConvert.SerializeObject(vpair);
+                payload_info["verify"] = JsonConvert.SerializeObject(vpair);
 
                 if (success_row > 0)
                 {
@@ -1165,7 +1164,7 @@ namespace BraraTra
             if (input.Trim().Length < 4) { return ""; }//Too short!
 
             string new_wssid = "";
-            int bit_divide = (int)Math.Floor((double)input.Length / 2.0);
+            int bit_divide = input.Length / 2;
             int bit_last = input.Length - bit_divide;
             string middle_input = input.Substring(bit_divide, bit_last) + input.Substring(0, bit_divide);
             new_wssid = input.Substring(0, 1) + input.Substring(2, 1) + middle_input + input.Substring(3, 1);

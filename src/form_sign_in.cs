@@ -431,7 +431,7 @@ namespace BraraTra
         label_header_left.MinimumSize = new System.Drawing.Size(360, 0);
         label_header_left.MaximumSize = new System.Drawing.Size(360, 0);
         label_header_left.TextAlign = System.Drawing.ContentAlignment.TopCenter;
-        label_header_left.Font = new System.Drawing.Font("Calibri Light", (float)16f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
+        label_header_left.Font = new System.Drawing.Font("Calibri Light", 16f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
         label_header_left.Text=acc_user + "\nClick to use a different account";
         // Each switch to the password step adds this handler once, and the switch back removes it.
         // Delegate equality on target and method lets a fresh EventHandler remove it, so at most
@@ -450,7 +450,7 @@ namespace BraraTra
         label_header_left.MinimumSize = new System.Drawing.Size(0, 0);
         label_header_left.MaximumSize = new System.Drawing.Size(0, 0);
         label_header_left.TextAlign = System.Drawing.ContentAlignment.TopLeft;
-        label_header_left.Font = new System.Drawing.Font("Calibri Light", (float)20.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
+        label_header_left.Font = new System.Drawing.Font("Calibri Light", 20.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
         label_header_left.Text = "Sign in";
         label_header_left.Click -= new System.EventHandler (ReturnToAccountEntry);
         label_header_left.Cursor = System.Windows.Forms.Cursors.Default;
@@ -607,7 +607,7 @@ namespace BraraTra
       if (validation_busy) { return; }
 
       // The placeholder text counts as empty, just like blank input.
-      string attempt_user = ((string)account_name).Trim();
+      string attempt_user = account_name.Trim();
       if (attempt_user.Length == 0 || attempt_user == default_text_email) {
         ShowErrorMessage ("Email cannot be empty!");
         return;
@@ -683,7 +683,7 @@ namespace BraraTra
         // "response" matches it exactly, since string != compares ordinally and case-sensitively.
         // A missing key throws and lands in the catch.
         acc_user = attempt_user;
-        string returnedname = (string)apiJson["response"];
+        string returnedname = apiJson["response"];
         if (acc_user != returnedname) {
           ShowErrorMessage(Dep_Server_APIs.GenericAPIFailure);
           return; 
@@ -708,7 +708,7 @@ namespace BraraTra
       }
 
       // Validity check
-      string attempt_pass = ((string)password).Trim();
+      string attempt_pass = password.Trim();
       // The password is trimmed first, so leading or trailing spaces are never sent.
       if (attempt_pass.Length == 0) {
         ShowErrorMessage ("Password cannot be empty!");
