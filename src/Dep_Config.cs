@@ -419,8 +419,8 @@ namespace BraraTra
                 payload_info["new_series"] = encrypted_seriesName_new;
                 Dictionary<string, string> oldVerifytoNewVerify = new Dictionary<string, string>();
 
-                List<Dictionary<string, object>> olddatas = new List<Dictionary<string, object>>();
-                List<string> collumname = new List<string>();
+                List<Dictionary<string, object>> old_rows = new List<Dictionary<string, object>>();
+                List<string> column_names = new List<string>();
                 v = "SELECT * FROM sample WHERE seriesName = @seriesName AND user = @user AND device = @device AND active = TRUE";
                 s = new SQLiteCommand(v, conn);
                 s.Parameters.AddWithValue("@seriesName", encrypted_seriesName);
@@ -436,7 +436,7 @@ namespace BraraTra
                     {
                         // The column list is taken once from the first row and leaves out uID, so
                         // each copy gets a new autoincrement id.
-                        if (collumname.Count == 0)
+                        if (column_names.Count == 0)
                         {
                             for (int i = 0; i < r.FieldCount; i++)
                             {
@@ -446,54 +446,54 @@ namespace BraraTra
 
                                     continue;
                                 }
-                                collumname.Add(r.GetName(i));
+                                column_names.Add(r.GetName(i));
                             }
                         }
-                        olddatas.Add(new Dictionary<string, object>());
+                        old_rows.Add(new Dictionary<string, object>());
                         ++counter;
                         for (int i = 0; i < r.FieldCount; i++)
                         {
-                            olddatas[counter].Add(r.GetName(i), r.GetValue(i));
+                            old_rows[counter].Add(r.GetName(i), r.GetValue(i));
                         }
                     }
                 }
                 r.Close();
                 s.Dispose();
 
-                if (olddatas.Count > 0)
+                if (old_rows.Count > 0)
                 {
                     try
                     {
                         // Parameter names equal column names. Columns user, device and reading
                         // give "INSERT INTO sample (user,device,reading) VALUES
                         // (@user,@device,@reading)".
-                        v = "INSERT INTO sample (" + String.Join(",", collumname) + ") VALUES (@" + String.Join(",@", collumname) + ")";
-                        for (int i = 0; i < olddatas.Count; i++)
+                        v = "INSERT INTO sample (" + String.Join(",", column_names) + ") VALUES (@" + String.Join(",@", column_names) + ")";
+                        for (int i = 0; i < old_rows.Count; i++)
                         {
                             s = new SQLiteCommand(v, conn);
-                            for (int j = 0; j < collumname.Count; j++)
+                            for (int j = 0; j < column_names.Count; j++)
                             {
 
-                                if (!(olddatas[i].ContainsKey(collumname[j])))
+                                if (!(old_rows[i].ContainsKey(column_names[j])))
                                 {
                                     throw new Exception();
                                 }
-                                if (collumname[j] == "seriesName")
+                                if (column_names[j] == "seriesName")
                                 {
                                     s.Parameters.AddWithValue("@seriesName", encrypted_seriesName_new);
                                 }
-                                else if (collumname[j] == "verify")
+                                else if (column_names[j] == "verify")
                                 {
                                     // verify is UNIQUE, so each copy needs a new GUID. The map
                                     // from new to old verify tells the sync service which copy
                                     // came from which row.
                                     string newone = Guid.NewGuid().ToString();
                                     s.Parameters.AddWithValue("@verify", newone);
-                                    oldVerifytoNewVerify[newone] = olddatas[i][collumname[j]].ToString();
+                                    oldVerifytoNewVerify[newone] = old_rows[i][column_names[j]].ToString();
                                 }
                                 else
                                 {
-                                    s.Parameters.AddWithValue("@" + collumname[j], olddatas[i][collumname[j]]);
+                                    s.Parameters.AddWithValue("@" + column_names[j], old_rows[i][column_names[j]]);
                                 }
                             }
                             int af_row = s.ExecuteNonQuery();
@@ -583,7 +583,7 @@ namespace BraraTra
 
             string user_fallback = currentuser != null ? currentuser : local_user;
 
-            using (SQLiteCommand s4 = new SQLiteCommand(conn))
+            using (SQLiteCommand s = new SQLiteCommand(conn))
             {
                 using (var trans = conn.BeginTransaction())
                 {
@@ -593,7 +593,7 @@ namespace BraraTra
                         // Deactivation runs before any insert, so an "rm_add" entry replaces the
                         // active row of that sample rather than adding a second active one.
                         v = "UPDATE sample SET active = FALSE WHERE sampleName = @sampleName AND seriesName = @seriesName AND user = @user AND device = @device";
-                        s4.CommandText = v;
+                        s.CommandText = v;
 
                         foreach (string type in new[] { "rm", "rm_add" })
                         {
@@ -615,17 +615,17 @@ namespace BraraTra
                                     throw new Exception("Invalid data detected");
                                 }
 
-                                s4.Parameters.AddWithValue("@sampleName", sampleName);
-                                s4.Parameters.AddWithValue("@seriesName", seriesName);
-                                s4.Parameters.AddWithValue("@user", user_fallback);
-                                s4.Parameters.AddWithValue("@device", sample_info["Device Id"]);
-                                s4.ExecuteNonQuery();
+                                s.Parameters.AddWithValue("@sampleName", sampleName);
+                                s.Parameters.AddWithValue("@seriesName", seriesName);
+                                s.Parameters.AddWithValue("@user", user_fallback);
+                                s.Parameters.AddWithValue("@device", sample_info["Device Id"]);
+                                s.ExecuteNonQuery();
                                 Console.WriteLine("Data removed");
                             }
                         }
 
                         v = "INSERT INTO sample (user,device,recordTime,reading,std,sampleName,seriesName,verify,conditions,misc) VALUES (@user,@device,@recordTime,@reading,@std,@sampleName,@seriesName,@verify,@conditions,@misc)";
-                        s4.CommandText = v;
+                        s.CommandText = v;
 
                         for (int i = 0; i < update_data["rm_add"].Count; i++)
                         {
@@ -641,24 +641,24 @@ namespace BraraTra
                             string expCond = sample_info.ContainsKey("exp_conditions") ? sample_info["exp_conditions"] : "";
                             string expMisc = sample_info.ContainsKey("exp_misc") ? sample_info["exp_misc"] : "";
 
-                            s4.Parameters.AddWithValue("@user", user_fallback);
-                            s4.Parameters.AddWithValue("@device", sample_info["Device Id"]);
+                            s.Parameters.AddWithValue("@user", user_fallback);
+                            s.Parameters.AddWithValue("@device", sample_info["Device Id"]);
                             // A verify from the server is kept so the row keeps the identity the
                             // server knows. A duplicate verify breaks the UNIQUE constraint and
                             // rolls back the batch.
                             string verify = sample_details.ContainsKey("verify") ? sample_details["verify"] : vtoken;
-                            s4.Parameters.AddWithValue("@verify", verify);
+                            s.Parameters.AddWithValue("@verify", verify);
                             // "Timestamp", "Device Id" and "Standard Deviation" are read without a
                             // ContainsKey check, so an entry lacking one throws and rolls back the
                             // batch.
-                            s4.Parameters.AddWithValue("@recordTime", sample_info["Timestamp"]);
-                            s4.Parameters.AddWithValue("@reading", reading);
-                            s4.Parameters.AddWithValue("@std", sample_info["Standard Deviation"]);
-                            s4.Parameters.AddWithValue("@sampleName", sampleName);
-                            s4.Parameters.AddWithValue("@seriesName", seriesName);
-                            s4.Parameters.AddWithValue("@conditions", expCond);
-                            s4.Parameters.AddWithValue("@misc", expMisc);
-                            int row = s4.ExecuteNonQuery();
+                            s.Parameters.AddWithValue("@recordTime", sample_info["Timestamp"]);
+                            s.Parameters.AddWithValue("@reading", reading);
+                            s.Parameters.AddWithValue("@std", sample_info["Standard Deviation"]);
+                            s.Parameters.AddWithValue("@sampleName", sampleName);
+                            s.Parameters.AddWithValue("@seriesName", seriesName);
+                            s.Parameters.AddWithValue("@conditions", expCond);
+                            s.Parameters.AddWithValue("@misc", expMisc);
+                            int row = s.ExecuteNonQuery();
 
                             if (row <= 0)
                             {
@@ -672,7 +672,7 @@ namespace BraraTra
                     catch (Exception)
                     {
                         trans.Rollback();
-                        s4.Dispose();
+                        s.Dispose();
                         return false;
                     }
                 }
@@ -844,21 +844,21 @@ namespace BraraTra
             if (conn == null || conn.State != System.Data.ConnectionState.Open) { return -1; }
 
             int uid = -1;
-            SQLiteCommand s3 = new SQLiteCommand("SELECT uID FROM sample WHERE seriesName = @seriesName AND sampleName = @sampleName AND user = @user AND device = @device AND active = TRUE", conn);
-            s3.Parameters.AddWithValue("@seriesName", seriesName);
-            s3.Parameters.AddWithValue("@sampleName", sampleName);
-            s3.Parameters.AddWithValue("@device", deviceID);
+            SQLiteCommand s = new SQLiteCommand("SELECT uID FROM sample WHERE seriesName = @seriesName AND sampleName = @sampleName AND user = @user AND device = @device AND active = TRUE", conn);
+            s.Parameters.AddWithValue("@seriesName", seriesName);
+            s.Parameters.AddWithValue("@sampleName", sampleName);
+            s.Parameters.AddWithValue("@device", deviceID);
             string user_fallback = currentuser != null ? currentuser : local_user;
-            s3.Parameters.AddWithValue("@user", user_fallback); 
-            SQLiteDataReader r3 = s3.ExecuteReader();
-            s3.Dispose();
-            if (r3.HasRows)
+            s.Parameters.AddWithValue("@user", user_fallback); 
+            SQLiteDataReader r = s.ExecuteReader();
+            s.Dispose();
+            if (r.HasRows)
             {
-                r3.Read();
-                uid = int.Parse(r3["uID"].ToString());
+                r.Read();
+                uid = int.Parse(r["uID"].ToString());
 
             }
-            r3.Close();
+            r.Close();
             return uid;
         }
 
@@ -934,23 +934,23 @@ namespace BraraTra
                 {
                     returnDat.Add(new Dictionary<string, string>());
                     returnDat.Last()["Time"] = r["recordTime"].ToString();
-                    string seriesname;
+                    string field_value;
                     try
                     {
-                        seriesname = Dep_AES_Encrypt.DecryptStringAES(r["seriesName"].ToString());
-                        returnDat.Last()["Series"] = seriesname;
+                        field_value = Dep_AES_Encrypt.DecryptStringAES(r["seriesName"].ToString());
+                        returnDat.Last()["Series"] = field_value;
 
-                        seriesname = Dep_AES_Encrypt.DecryptStringAES(r["sampleName"].ToString());
-                        returnDat.Last()["Sample"] = seriesname;
+                        field_value = Dep_AES_Encrypt.DecryptStringAES(r["sampleName"].ToString());
+                        returnDat.Last()["Sample"] = field_value;
 
-                        seriesname = Dep_AES_Encrypt.DecryptStringAES(r["reading"].ToString());
-                        returnDat.Last()["Reading"] = seriesname;
+                        field_value = Dep_AES_Encrypt.DecryptStringAES(r["reading"].ToString());
+                        returnDat.Last()["Reading"] = field_value;
 
-                        seriesname = Dep_AES_Encrypt.DecryptStringAES(r["conditions"].ToString());
-                        returnDat.Last()["exp_conditions"] = seriesname;
+                        field_value = Dep_AES_Encrypt.DecryptStringAES(r["conditions"].ToString());
+                        returnDat.Last()["exp_conditions"] = field_value;
 
-                        seriesname = Dep_AES_Encrypt.DecryptStringAES(r["misc"].ToString());
-                        returnDat.Last()["exp_misc"] = seriesname;
+                        field_value = Dep_AES_Encrypt.DecryptStringAES(r["misc"].ToString());
+                        returnDat.Last()["exp_misc"] = field_value;
                     }
                     // A row with a field that does not decrypt is left out, as RetrieveSeriesList does.
                     catch(Exception) { returnDat.RemoveAt(returnDat.Count - 1); continue; }
@@ -968,7 +968,7 @@ namespace BraraTra
         /// </summary>
         public static string RetrieveDeviceConfig(string device_id)
         {
-            string rvar = device_id;
+            string device_name = device_id;
             SQLiteCommand s = new SQLiteCommand("SELECT name FROM device WHERE id = @id", conn);
             s.Parameters.AddWithValue("@id", device_id);
             SQLiteDataReader r = s.ExecuteReader();
@@ -976,10 +976,10 @@ namespace BraraTra
             if (r.HasRows)
             {
                 r.Read();
-                rvar = r["name"].ToString();
+                device_name = r["name"].ToString();
             }
             r.Close();
-            return rvar;
+            return device_name;
         }
 
         public static DateTime RetrieveLastSyncTime()
@@ -1159,17 +1159,17 @@ namespace BraraTra
         //Produces an empty string if invalid
         public static string Scramble_SSID(string input)
         {
-            // For "ABCDEFGH", bit_divide is 4 and the halves swap to "EFGHABCD". Characters 0, 2
-            // and 3 are added around it, giving "ACEFGHABCDD", three longer than the input.
+            // For "ABCDEFGH", first_half_length is 4 and the halves swap to "EFGHABCD". Characters
+            // 0, 2 and 3 are added around it, giving "ACEFGHABCDD", three longer than the input.
             if (input.Trim().Length < 4) { return ""; }//Too short!
 
-            string new_wssid = "";
-            int bit_divide = input.Length / 2;
-            int bit_last = input.Length - bit_divide;
-            string middle_input = input.Substring(bit_divide, bit_last) + input.Substring(0, bit_divide);
-            new_wssid = input.Substring(0, 1) + input.Substring(2, 1) + middle_input + input.Substring(3, 1);
+            string scrambled = "";
+            int first_half_length = input.Length / 2;
+            int second_half_length = input.Length - first_half_length;
+            string middle_input = input.Substring(first_half_length, second_half_length) + input.Substring(0, first_half_length);
+            scrambled = input.Substring(0, 1) + input.Substring(2, 1) + middle_input + input.Substring(3, 1);
 
-            return new_wssid;
+            return scrambled;
         }
         //Produces an empty string if invalid
         public static string Unscramble_SSID(string input)
