@@ -105,25 +105,25 @@ namespace BraraTra
 
                 int r;
                 int theBodyLen = -1;
-                int rExp = -1;
+                int reads_left = -1;
 
                 try
                 {
                     while ((r = stream.Read(readBuffer, 0, readBuffer.Length)) != 0)
                     {
-                        string chuck = Encoding.ASCII.GetString(readBuffer, 0, r);
-                        rawHTTPRequest += chuck;
+                        string chunk = Encoding.ASCII.GetString(readBuffer, 0, r);
+                        rawHTTPRequest += chunk;
 
-                        if (rExp == 0)
+                        if (reads_left == 0)
                             break;
 
-                        foreach (string l in rawHTTPRequest.Split(new string[] { "\r\n" }, StringSplitOptions.None))
+                        foreach (string line in rawHTTPRequest.Split(new string[] { "\r\n" }, StringSplitOptions.None))
                         {
-                            string l2 = l.Trim().ToLower();
+                            string header_line = line.Trim().ToLower();
 
-                            if (l2.IndexOf("content-length:") != -1)
+                            if (header_line.IndexOf("content-length:") != -1)
                             {
-                                int.TryParse(l2.Split(':')[1], out theBodyLen);
+                                int.TryParse(header_line.Split(':')[1], out theBodyLen);
                                 break;
                             }
                         }
@@ -136,13 +136,13 @@ namespace BraraTra
                             string[] h = rawHTTPRequest.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
                             string body = string.Join("\r\n\r\n", h.Skip(1));
 
-                            rExp = (int)Math.Ceiling((theBodyLen - body.Length) / (double)readBuffer.Length);
+                            reads_left = (int)Math.Ceiling((theBodyLen - body.Length) / (double)readBuffer.Length);
 
-                            if (rExp == 0)
+                            if (reads_left == 0)
                                 break;
                         }
 
-                        --rExp;
+                        --reads_left;
 
                         if (rawHTTPRequest.IndexOf("\r\n\r\n") != -1 && theBodyLen == -1)
                             break;
@@ -438,11 +438,11 @@ namespace BraraTra
             return true;
         }
 
-        public static bool SendReadProgress(int progress_precent, string results = "")
+        public static bool SendReadProgress(int progress_percent, string results = "")
         {
             Dictionary<string, string> toSend = new Dictionary<string, string>();
             // Can be more than 100, if -1 will be treated as a failed read
-            if (progress_precent == 100 && results.Length > 0)
+            if (progress_percent == 100 && results.Length > 0)
             {
                 toSend["mode"] = "progress_complete";
                 toSend["id"] = results;
@@ -450,7 +450,7 @@ namespace BraraTra
             else
             {
                 toSend["mode"] = "progress";
-                toSend["id"] = progress_precent.ToString();
+                toSend["id"] = progress_percent.ToString();
             }
 
             WriteToClientBrowser("device", toSend);

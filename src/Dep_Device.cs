@@ -218,11 +218,11 @@ namespace BraraTra
             }
         }
 
-        public void SetUptime(string inivector)
+        public void SetUptime(string stored_value)
         {
             // TryParse writes 0 for null, empty or non-numeric input, so a bad value resets the
             // total.
-            Int32.TryParse(inivector, out this.time_on_total); // set to incoming value or 0
+            Int32.TryParse(stored_value, out this.time_on_total); // set to incoming value or 0
         }
 
         public string GetLightTime()
@@ -234,9 +234,9 @@ namespace BraraTra
         /// The literal "null", which GetLightTime produces for an unset list, starts an empty list.
         /// Unparseable JSON leaves the current list as it was.
         /// </summary>
-        public void SetLightTime(string inivector)
+        public void SetLightTime(string stored_value)
         {
-            if(inivector == "null")
+            if(stored_value == "null")
             {
                 this.time_on_light = new List<int>();
                 return;
@@ -244,7 +244,7 @@ namespace BraraTra
 
             try
             {
-                this.time_on_light = JsonConvert.DeserializeObject<List<int>>(inivector);
+                this.time_on_light = JsonConvert.DeserializeObject<List<int>>(stored_value);
             }
             catch (Exception)
             {

@@ -85,23 +85,23 @@ namespace BraraTra
                 {
                     // Walked backwards by index because entries are removed from devices_valid inside
                     // the loop.
-                    Dep_Device sv_d = this.devices_valid.ElementAt(ind).Value;
-                    if (this.devices_possible == null || this.devices_possible.Count == 0 || !this.devices_possible.ContainsKey(sv_d.device_port_int))
+                    Dep_Device active_device = this.devices_valid.ElementAt(ind).Value;
+                    if (this.devices_possible == null || this.devices_possible.Count == 0 || !this.devices_possible.ContainsKey(active_device.device_port_int))
                     {
-                        Dep_Config.UpdateDeviceEntry(sv_d);
+                        Dep_Config.UpdateDeviceEntry(active_device);
 
-                        Dictionary<string, string> google = new Dictionary<string, string>();
-                        google["mode"] = "remove";
-                        google["id"] = sv_d.device_id;
-                        Dep_Browser_Listener.WriteToClientBrowser("device", google);
+                        Dictionary<string, string> toSend = new Dictionary<string, string>();
+                        toSend["mode"] = "remove";
+                        toSend["id"] = active_device.device_id;
+                        Dep_Browser_Listener.WriteToClientBrowser("device", toSend);
 
                         // The state is set to -1 before Dispose so DeviceStateChange subscribers see
                         // the disconnect.
-                        sv_d.device_state = -1;
-                        sv_d.Dispose();
+                        active_device.device_state = -1;
+                        active_device.Dispose();
 
-                        this.devices_valid.Remove(sv_d.device_id);
-                        Console.WriteLine("Active device list missing " + sv_d.device_name);
+                        this.devices_valid.Remove(active_device.device_id);
+                        Console.WriteLine("Active device list missing " + active_device.device_name);
                     }
                 }
 

@@ -145,26 +145,26 @@ namespace BraraTra
           pb_user_input_wrapper.Controls.Add(user_input_border);
         }
 
-        System.Windows.Forms.Label label_account_list = new System.Windows.Forms.Label();
+        System.Windows.Forms.Label label_option_local = new System.Windows.Forms.Label();
         {
-          label_account_list.Text = "Offline mode";
-          label_account_list.ForeColor = System.Drawing.Color.FromArgb(51, 51, 51);
-          label_account_list.Font=new System.Drawing.Font("Calibri", 13f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
-          label_account_list.Location = new System.Drawing.Point(248, 60 + 3);
-          label_account_list.Cursor = System.Windows.Forms.Cursors.Hand;
-          label_account_list.Padding = new System.Windows.Forms.Padding(3, 4, 2, 5);
-          label_account_list.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
-          label_account_list.AutoSize = true;
-          label_account_list.BackColor = System.Drawing.Color.White;
+          label_option_local.Text = "Offline mode";
+          label_option_local.ForeColor = System.Drawing.Color.FromArgb(51, 51, 51);
+          label_option_local.Font=new System.Drawing.Font("Calibri", 13f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
+          label_option_local.Location = new System.Drawing.Point(248, 60 + 3);
+          label_option_local.Cursor = System.Windows.Forms.Cursors.Hand;
+          label_option_local.Padding = new System.Windows.Forms.Padding(3, 4, 2, 5);
+          label_option_local.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+          label_option_local.AutoSize = true;
+          label_option_local.BackColor = System.Drawing.Color.White;
           // ToggleAccountOptions finds the option by this name.
-          label_account_list.Name = "adv_option_local";
-          label_account_list.Visible = false;
+          label_option_local.Name = "adv_option_local";
+          label_option_local.Visible = false;
           
           // The option only becomes visible after a click on the arrow, so leaving it toggles it
           // hidden again. The toggle also resets the hover color.
-          label_account_list.MouseLeave += new System.EventHandler(ToggleAccountOptions);
-          label_account_list.MouseEnter += new System.EventHandler(HoverOption);
-          label_account_list.MouseClick += new System.Windows.Forms.MouseEventHandler(UseLocalAccount);
+          label_option_local.MouseLeave += new System.EventHandler(ToggleAccountOptions);
+          label_option_local.MouseEnter += new System.EventHandler(HoverOption);
+          label_option_local.MouseClick += new System.Windows.Forms.MouseEventHandler(UseLocalAccount);
         }
 
         System.Windows.Forms.PictureBox submit_account_button = new System.Windows.Forms.PictureBox(); {
@@ -182,7 +182,7 @@ namespace BraraTra
         }
 
         panel_account.Controls.Add(label_email_login);
-        panel_account.Controls.Add(label_account_list);
+        panel_account.Controls.Add(label_option_local);
         // A control has only one parent, so this Add moves the arrow out of pb_user_input_wrapper.
         // Its (328, 31) is therefore in panel_account coordinates, just over the email box at y
         // 30.
